@@ -18,7 +18,7 @@ public class BlockResinRack : Block
     /// </summary>
     private readonly HarvestHoldInteraction _harvest = new(
         (world, _, sel) => world.BlockAccessor.GetBlockEntity(sel.Position) is BEResinRack { IsReadyToScrape: true },
-        holdSeconds: 2f);
+        holdDuration: 2f);
     private readonly HeldAnimationController _anim = new();
     /// <summary>
     /// No animation by default, and subclasses may supply one.

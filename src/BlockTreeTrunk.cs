@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using System.Text;
-using LoggingMod.Config;
 using Vintagestory.API.Client;
 using Vintagestory.API.Common;
 using Vintagestory.API.Config;
@@ -45,11 +44,14 @@ namespace LoggingMod
         private static readonly HarvestHoldInteraction _shearsHarvest = new HarvestHoldInteraction(
             (world, _, sel) => world.BlockAccessor.GetBlockEntity(sel.Position) is BETreeTrunk be && be.BranchCount >= SaplingBranchCost,
             BranchRemoveDuration);
+        // Axe and saw holds end at once while the branches must come off first.
         private static readonly HarvestHoldInteraction _axeHarvest = new HarvestHoldInteraction(
-            (world, _, sel) => world.BlockAccessor.GetBlockEntity(sel.Position) is BETreeTrunk be && be.Inventory.LogCount >= 1,
+            (world, _, sel) => world.BlockAccessor.GetBlockEntity(sel.Position) is BETreeTrunk be && be.Inventory.LogCount >= 1
+                && (be.BranchCount == 0 || !LoggingConfig.Current.RequireBranchRemovalForProcessing),
             ToolHoldDuration);
         private static readonly HarvestHoldInteraction _sawHarvest = new HarvestHoldInteraction(
-            (world, _, sel) => world.BlockAccessor.GetBlockEntity(sel.Position) is BETreeTrunk be && be.Inventory.LogCount >= 1,
+            (world, _, sel) => world.BlockAccessor.GetBlockEntity(sel.Position) is BETreeTrunk be && be.Inventory.LogCount >= 1
+                && (be.BranchCount == 0 || !LoggingConfig.Current.RequireBranchRemovalForProcessing),
             ToolHoldDuration);
         private static readonly HeldAnimationController _knifeAnim = new HeldAnimationController();
         private static readonly HeldAnimationController _shearsAnim = new HeldAnimationController();
@@ -136,7 +138,7 @@ namespace LoggingMod
         public override bool TryPlaceBlock(IWorldAccessor world, IPlayer byPlayer, ItemStack itemstack, BlockSelection blockSel, ref string failureCode)
         {
             // Read log count and wood type from the item stack attributes
-            var invSnapshot = new TreeTrunkInventory(world.Api);
+            var invSnapshot = new TreeTrunkInventory(world.Api, null);
             invSnapshot.FromTreeAttributes(itemstack.Attributes);
             int logCount = invSnapshot.LogCount;
             string woodType = invSnapshot.WoodType;
@@ -255,14 +257,14 @@ namespace LoggingMod
             if (held?.Collectible?.Tool == EnumTool.Knife)
             {
                 bool started = _knifeHarvest.OnStart(world, byPlayer, blockSel);
-                if (started && world.Side == EnumAppSide.Server) _knifeAnim.Start(byPlayer);
+                if (started && world.Side == EnumAppSide.Server) _knifeAnim.Start(byPlayer, DebranchAnimCode);
                 return started;
             }
 
             if (held?.Collectible?.Tool == EnumTool.Shears)
             {
                 bool started = _shearsHarvest.OnStart(world, byPlayer, blockSel);
-                if (started && world.Side == EnumAppSide.Server) _shearsAnim.Start(byPlayer);
+                if (started && world.Side == EnumAppSide.Server) _shearsAnim.Start(byPlayer, SaplingSnipAnimCode);
                 return started;
             }
 
@@ -285,7 +287,7 @@ namespace LoggingMod
                     // through without starting a hold.
                     if (be.Inventory.LogCount < 1) return false;
                     bool started = _axeHarvest.OnStart(world, byPlayer, blockSel);
-                    if (started && world.Side == EnumAppSide.Server) _axeAnim.Start(byPlayer);
+                    if (started && world.Side == EnumAppSide.Server) _axeAnim.Start(byPlayer, AxeAnimCode);
                     return started;
                 }
 
@@ -293,7 +295,7 @@ namespace LoggingMod
                 {
                     if (be.Inventory.LogCount < 1) return false;
                     bool started = _sawHarvest.OnStart(world, byPlayer, blockSel);
-                    if (started && world.Side == EnumAppSide.Server) _sawAnim.Start(byPlayer);
+                    if (started && world.Side == EnumAppSide.Server) _sawAnim.Start(byPlayer, SawAnimCode);
                     return started;
                 }
             }
@@ -670,7 +672,7 @@ namespace LoggingMod
         public override void GetHeldItemInfo(ItemSlot inSlot, StringBuilder dsc, IWorldAccessor world, bool withDebugInfo)
         {
             base.GetHeldItemInfo(inSlot, dsc, world, withDebugInfo);
-            var invSnapshot = new TreeTrunkInventory(world.Api);
+            var invSnapshot = new TreeTrunkInventory(world.Api, null);
             // The snapshot is created before this null check, but it is only read after it.
             if (inSlot.Itemstack == null) return;
             invSnapshot.FromTreeAttributes(inSlot.Itemstack.Attributes);

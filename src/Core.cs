@@ -54,6 +54,7 @@ public class Core : ModSystem
         api.RegisterBlockClass("BlockAdvancedSawhorseFrameA", typeof(BlockAdvancedSawhorseFrameA));
         api.RegisterBlockClass("BlockAdvancedSawhorseFrameB", typeof(BlockAdvancedSawhorseFrameB));
         api.RegisterBlockClass("BlockSplittingLog", typeof(BlockSplittingLog));
+        api.RegisterBlockClass("BlockSplittingLogUpgrade", typeof(BlockSplittingLogUpgrade));
         api.RegisterBlockClass("BlockAdvancedSplittingLog", typeof(BlockAdvancedSplittingLog));
         api.RegisterBlockClass("BlockDebarkdSplittingLog", typeof(BlockDebarkdSplittingLog));
         api.RegisterBlockClass("BlockBoundSplittingLog", typeof(BlockBoundSplittingLog));
@@ -424,5 +425,7 @@ public class Core : ModSystem
     {
         _fellingListener?.Dispose();
         _harmony?.UnpatchAll("loggingmod");
+        // UnpatchAll also removed the bypass category, so the next Start applies it again.
+        if (_harmony != null) _attachableBypassPatched = false;
     }
 }
