@@ -43,7 +43,7 @@ namespace HostStandIn
         /// <summary>A file holds one type, or an array of types.</summary>
         private void LoadTypes(string domain, string file, bool isBlock)
         {
-            var json = JToken.Parse(File.ReadAllText(file));
+            var json = JToken.Parse(File.ReadAllText(file), new JsonLoadSettings { CommentHandling = CommentHandling.Ignore });
             foreach (var type in json is JArray array ? array.Cast<JObject>() : [(JObject)json]) LoadType(domain, type, isBlock);
         }
 
