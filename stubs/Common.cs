@@ -77,7 +77,6 @@ namespace Vintagestory.API.Common
 
     public interface IAsset
     {
-        AssetLocation Location { get; }
         T ToObject<T>();
     }
 

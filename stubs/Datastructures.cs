@@ -33,7 +33,6 @@ namespace Vintagestory.API.Datastructures
         IAttribute this[string key] { get; set; }
         int Count { get; }
         bool HasAttribute(string key);
-        void RemoveAttribute(string key);
         int GetInt(string key, int defaultValue = 0);
         void SetInt(string key, int value);
         float GetFloat(string key, float defaultValue = 0);
@@ -41,7 +40,6 @@ namespace Vintagestory.API.Datastructures
         bool GetBool(string key, bool defaultValue = false);
         void SetBool(string key, bool value);
         string GetString(string key, string defaultValue = null);
-        void SetString(string key, string value);
         void MergeTree(ITreeAttribute source);
     }
 
@@ -61,7 +59,6 @@ namespace Vintagestory.API.Datastructures
 
         public int Count => _values.Count;
         public bool HasAttribute(string key) => _values.ContainsKey(key);
-        public void RemoveAttribute(string key) => _values.Remove(key);
 
         private T Get<T>(string key, T defaultValue) => this[key] is ScalarAttribute<T> a ? a.value : defaultValue;
 
@@ -72,7 +69,6 @@ namespace Vintagestory.API.Datastructures
         public bool GetBool(string key, bool defaultValue = false) => Get(key, defaultValue);
         public void SetBool(string key, bool value) => this[key] = new ScalarAttribute<bool>(value);
         public string GetString(string key, string defaultValue = null) => Get(key, defaultValue);
-        public void SetString(string key, string value) => this[key] = new ScalarAttribute<string>(value);
 
         /// <summary>Copies every entry of the source in, replacing entries of the same key.</summary>
         public void MergeTree(ITreeAttribute source)
@@ -101,11 +97,9 @@ namespace Vintagestory.API.Datastructures
 
         public JsonObject this[string key] => new(_token is JObject obj ? obj[key] : null);
         public bool Exists => _token != null && _token.Type != JTokenType.Null;
-        public JToken Token => _token;
 
         public string AsString(string defaultValue = null) => Exists ? _token.ToString() : defaultValue;
         public int AsInt(int defaultValue = 0) => Exists ? _token.Value<int>() : defaultValue;
-        public float AsFloat(float defaultValue = 0) => Exists ? _token.Value<float>() : defaultValue;
         public bool AsBool(bool defaultValue = false) => Exists ? _token.Value<bool>() : defaultValue;
     }
 }

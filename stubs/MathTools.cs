@@ -71,7 +71,6 @@ namespace Vintagestory.API.MathTools
         public BlockPos AddCopy(int dx, int dy, int dz) => new(X + dx, Y + dy, Z + dz, dimension);
         public BlockPos AddCopy(BlockFacing facing) => AddCopy(facing.Normali.X, facing.Normali.Y, facing.Normali.Z);
         public BlockPos DownCopy() => AddCopy(0, -1, 0);
-        public BlockPos UpCopy() => AddCopy(0, 1, 0);
         public Vec3d ToVec3d() => new(X, Y, Z);
 
         public float HorDistanceSqTo(double x, double z)

@@ -389,9 +389,12 @@ public class JobTests : ModTest
         Assert.True(rope.Empty);
 
         Set(P(3, 0, 0), "loggingmod:sawhorseframe-west");
-        Hold("game:rope", 4);
+        Hold("game:rope", 3);
+        Assert.False(Use(P(3, 0, 0), 3));
+        rope = Hold("game:rope", 4);
         Use(P(3, 0, 0), 3);
         Assert.Equal("loggingmod:sawhorse-west", CodeAt(P(3, 0, 0)));
+        Assert.True(rope.Empty);
         Assert.IsType<BEWorkstation>(Host.World.GetBlockEntity(P(3, 0, 0)));
 
         // The plank frame's filler cell (north: z + 1) must be free; a blocked one refunds the logs.
@@ -407,13 +410,15 @@ public class JobTests : ModTest
         OffHand("game:hammer");
         Hold("game:metalnailsandstrips-tinbronze", 19);
         Assert.False(Use(P(6, 0, 0), 3));
-        Hold("game:metalnailsandstrips-tinbronze", 20);
+        var nails = Hold("game:metalnailsandstrips-tinbronze", 20);
         Use(P(6, 0, 0), 3);
+        Assert.True(nails.Empty);
         Assert.Equal("loggingmod:sawhorsestandard-oak-tinbronze-north", CodeAt(P(6, 0, 0)));
 
         Set(P(9, 0, 0), "loggingmod:standardsawhorseframe-birch-south");
-        Hold("game:metalplate-iron", 2);
+        var plates = Hold("game:metalplate-iron", 2);
         Use(P(9, 0, 0));
+        Assert.True(plates.Empty);
         Assert.Equal("loggingmod:advancedsawhorseframea-birch-south", CodeAt(P(9, 0, 0)));
         Hold("game:rod-iron", 3);
         Assert.False(Use(P(9, 0, 0)));
@@ -421,8 +426,9 @@ public class JobTests : ModTest
         Use(P(9, 0, 0));
         Assert.Equal("loggingmod:advancedsawhorseframeb-birch-south", CodeAt(P(9, 0, 0)));
         Assert.True(rods.Empty);
-        Hold("game:metalnailsandstrips-iron", 20);
+        nails = Hold("game:metalnailsandstrips-iron", 20);
         Use(P(9, 0, 0), 3);
+        Assert.True(nails.Empty);
         Assert.Equal("loggingmod:sawhorseadvanced-birch-south", CodeAt(P(9, 0, 0)));
 
         Set(P(12, 0, 0), "loggingmod:plankframe-pine-south");
@@ -430,10 +436,11 @@ public class JobTests : ModTest
         Use(P(12, 0, 0));
         Assert.Equal("loggingmod:storagerackframe-pine-south", CodeAt(P(12, 0, 0)));
         OffHand(null);
-        Hold("game:metalnailsandstrips-iron", 10);
+        nails = Hold("game:metalnailsandstrips-iron", 10);
         Assert.False(Use(P(12, 0, 0), 3));
         OffHand("game:hammer");
         Use(P(12, 0, 0), 3);
+        Assert.True(nails.Empty);
         Assert.Equal("loggingmod:trunkstorage-pine-empty-south", CodeAt(P(12, 0, 0)));
 
         Set(P(15, 0, 0), "loggingmod:stickstorageframe");

@@ -23,6 +23,7 @@ public abstract class ModTest : IDisposable
     protected HostPlayer Player;
     protected string DataFolder;
     private readonly List<GameHost> _hosts = new();
+    private readonly List<string> _dataFolders = new();
 
     protected ModTest() => Boot();
 
@@ -37,6 +38,7 @@ public abstract class ModTest : IDisposable
             File.WriteAllText(Path.Combine(data, "ModConfig", "LoggingMod.json"), configJson);
         }
         Host = GameHost.Start(AppContext.BaseDirectory, data, side, enabledMods);
+        _dataFolders.Add(data);
         _hosts.Add(Host);
         // Yaw 0 looks north, so what faces the player faces south.
         Player = Host.AddPlayer(0.5, 0, 5.5);
@@ -48,6 +50,7 @@ public abstract class ModTest : IDisposable
     public void Dispose()
     {
         foreach (var host in _hosts) host.Dispose();
+        foreach (var folder in _dataFolders) Directory.Delete(folder, true);
         // Shared holds stay blocked for 300 ms after completing, so the next test waits that out.
         if (_held) AfterHold();
     }

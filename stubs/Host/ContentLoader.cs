@@ -114,7 +114,7 @@ namespace HostStandIn
             foreach (var root in _roots)
             {
                 string path = Path.Combine(root, location.Domain, location.Path);
-                if (File.Exists(path)) return new HostAsset(location, File.ReadAllText(path));
+                if (File.Exists(path)) return new HostAsset(File.ReadAllText(path));
             }
             return null;
         }
@@ -122,8 +122,7 @@ namespace HostStandIn
         private class HostAsset : IAsset
         {
             private readonly string _text;
-            public HostAsset(AssetLocation location, string text) { Location = location; _text = text; }
-            public AssetLocation Location { get; }
+            public HostAsset(string text) { _text = text; }
             public T ToObject<T>() => JsonConvert.DeserializeObject<T>(_text);
         }
     }
