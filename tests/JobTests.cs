@@ -95,9 +95,7 @@ public class JobTests : ModTest
         Assert.Equal("loggingmod:treetrunk-oak-sm-yes-north", trunk.Collectible.Code.ToString());
         Assert.Equal(4, trunk.Attributes.GetInt("branchCount")); // 5 branches at 0.8
         Assert.False(trunk.Attributes.HasAttribute("resinMaxMl"));
-        var logs = new TreeTrunkInventory(Host, null);
-        logs.FromTreeAttributes(trunk.Attributes);
-        Assert.Equal(5, logs.LogCount);
+        Assert.Equal(5, LogsIn(trunk));
         Assert.Equal(0, At(P(0, 0, 0)).Id);
         Assert.Equal(0, Spawned("game:log-grown-oak-ud"));
 

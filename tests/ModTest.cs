@@ -101,6 +101,14 @@ public abstract class ModTest : IDisposable
     protected int Carried(string code) =>
         Player.AllStacks.Where(s => s.Collectible.Code.ToString() == code).Sum(s => s.StackSize);
 
+    /// <summary>How many logs a trunk item carries in its attributes.</summary>
+    protected int LogsIn(ItemStack trunk)
+    {
+        var logs = new TreeTrunkInventory(Host, null);
+        logs.FromTreeAttributes(trunk.Attributes);
+        return logs.LogCount;
+    }
+
     /// <summary>A trunk item as the felling makes it: the logs in its attributes, and its branches.</summary>
     protected ItemStack Trunk(string wood, int logs, int branches = 0)
     {

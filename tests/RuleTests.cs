@@ -73,12 +73,7 @@ public class RuleTests : ModTest
 
         var trunks = SpawnedStacks("loggingmod:treetrunk");
         Assert.Equal(new[] { "md-yes", "md-yes", "sm-no" }, trunks.Select(t => t.Block.Variant["size"] + "-" + t.Block.Variant["branches"]));
-        Assert.Equal(new[] { 10, 10, 5 }, trunks.Select(t =>
-        {
-            var logs = new TreeTrunkInventory(Host, null);
-            logs.FromTreeAttributes(t.Attributes);
-            return logs.LogCount;
-        }));
+        Assert.Equal(new[] { 10, 10, 5 }, trunks.Select(LogsIn));
         // 5 branches at 0.8 give 4, shared 2, 2 and the rest 0; 2 resin logs are shared 1, 1 and 0.
         Assert.Equal(new[] { 2, 2, 0 }, trunks.Select(t => t.Attributes.GetInt("branchCount")));
         Assert.Equal(new[] { 1, 1, 0 }, trunks.Select(t => t.Attributes.GetInt("resinLogCount")));
@@ -110,9 +105,7 @@ public class RuleTests : ModTest
         // The start, (0,1,0), (0,2,0), (1,1,0) and (2,1,0): (3,1,0) is outside the cone, and
         // (1,0,0) and (0,-1,0) are not above the start. 4 branches at 0.8 round to 3.
         var trunk = Assert.Single(SpawnedStacks("loggingmod:treetrunk"));
-        var logs = new TreeTrunkInventory(Host, null);
-        logs.FromTreeAttributes(trunk.Attributes);
-        Assert.Equal(5, logs.LogCount);
+        Assert.Equal(5, LogsIn(trunk));
         Assert.Equal(3, trunk.Attributes.GetInt("branchCount"));
 
         Hold(null);
