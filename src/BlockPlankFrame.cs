@@ -91,7 +91,7 @@ public class BlockPlankFrame : Block
 
             return true;
         }
-        // Only exact "rod-iron" matches, and unlike the log branch there is no space check.
+        // Only exact "rod-iron" matches.
         if (heldCode == "rod-iron")
         {
             if (byPlayer.InventoryManager.ActiveHotbarSlot!.StackSize < RequiredRods) return false;
@@ -104,12 +104,18 @@ public class BlockPlankFrame : Block
                     world.GetBlock(new AssetLocation($"loggingmod:storagerackframe-{wood}-north"));
                 if (filler == null || filler.Id == 0) return false;
 
+                // As in the log branch, a taken filler cell leaves the rods and frame untouched.
+                var fillerPos = SawhorseFrameHelpers.GetFillerPosForward(blockSel.Position, facing);
+                if (!world.BlockAccessor.GetBlock(fillerPos).IsReplacableBy(filler))
+                {
+                    if (byPlayer is IServerPlayer sp)
+                        sp.SendIngameError("", "Not enough space here");
+                    return false;
+                }
+
                 byPlayer.InventoryManager.ActiveHotbarSlot!.TakeOut(RequiredRods);
                 byPlayer.InventoryManager.ActiveHotbarSlot!.MarkDirty();
 
-                var fillerPos = SawhorseFrameHelpers.GetFillerPosForward(blockSel.Position, facing);
-                // The forward cell is cleared unconditionally, so whatever stood there is replaced
-                // without a drop.
                 world.BlockAccessor.SetBlock(0, fillerPos);
                 world.BlockAccessor.SetBlock(0, blockSel.Position);
 

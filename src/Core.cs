@@ -291,15 +291,15 @@ public class Core : ModSystem
         }
         if (sawhorseFrameBlock == null || sawhorseFrameBlock.Id == 0) return true;
 
-        // The filler block sits one block away along the build facing. For example, north gives +1
-        // on Z and east gives +1 on X.
+        // The filler block sits one block away, opposite the build facing. For example, north gives
+        // +1 on Z and east gives -1 on X.
         BlockPos fillerPos;
         switch (buildFacing.Code)
         {
             case "north": fillerPos = blockSel.Position.AddCopy(0, 0, 1); break;
             case "south": fillerPos = blockSel.Position.AddCopy(0, 0, -1); break;
-            case "east": fillerPos = blockSel.Position.AddCopy(1, 0, 0); break;
-            case "west": fillerPos = blockSel.Position.AddCopy(-1, 0, 0); break;
+            case "east": fillerPos = blockSel.Position.AddCopy(-1, 0, 0); break;
+            case "west": fillerPos = blockSel.Position.AddCopy(1, 0, 0); break;
             default: fillerPos = blockSel.Position.AddCopy(0, 0, 1); break;
         }
 
@@ -388,15 +388,6 @@ public class Core : ModSystem
         if (!_sapi.World.BlockAccessor.GetBlock(fillerPos).IsReplacableBy(framePlank))
         {
             byPlayer.SendIngameError("", "Not enough space to build a sawhorse here");
-            return true;
-        }
-
-        SawhorseFrameHelpers.PlaceFacingBlock(_sapi.World, byPlayer, blockSel.Position, framePlank);
-        _sapi.World.PlaySoundAt(new AssetLocation("sounds/block/wood"), blockSel.Position, 0, byPlayer, true, 16, 0.75f);
-
-        if (!_sapi.World.BlockAccessor.GetBlock(fillerPos).IsReplacableBy(framePlank))
-        {
-            byPlayer.SendIngameError("", "Not enough space to build here");
             return true;
         }
 

@@ -38,8 +38,8 @@ namespace LoggingMod
             {
                 "north" => controllerPos.AddCopy(0, 0, 1),
                 "south" => controllerPos.AddCopy(0, 0, -1),
-                "east" => controllerPos.AddCopy(1, 0, 0),
-                "west" => controllerPos.AddCopy(-1, 0, 0),
+                "east" => controllerPos.AddCopy(-1, 0, 0),
+                "west" => controllerPos.AddCopy(1, 0, 0),
                 _ => controllerPos.AddCopy(0, 0, 1)
             };
         }
@@ -53,8 +53,8 @@ namespace LoggingMod
             {
                 "north" => controllerPos.AddCopy(0, 0, -1),
                 "south" => controllerPos.AddCopy(0, 0, 1),
-                "east" => controllerPos.AddCopy(-1, 0, 0),
-                "west" => controllerPos.AddCopy(1, 0, 0),
+                "east" => controllerPos.AddCopy(1, 0, 0),
+                "west" => controllerPos.AddCopy(-1, 0, 0),
                 _ => controllerPos.AddCopy(0, 0, -1)
             };
         }

@@ -357,6 +357,12 @@ public class JobTests : ModTest
         Use(P(6, 0, 0));
         Assert.Equal("game:groundstorage", CodeAt(P(6, 0, 0)));
         Assert.Contains(Host.IngameErrors, e => e.Message == "Not enough space to build a sawhorse here");
+        Player.Entity.Pos.Yaw = (float)Math.PI / 2; // looks west: the frame faces east, its filler cell is west of it
+        Pile(P(21, 0, 0), "game:stick", 18);
+        Set(P(20, 0, 0), "game:log-placed-oak-ud");
+        Use(P(21, 0, 0));
+        Assert.Equal("game:groundstorage", CodeAt(P(21, 0, 0)));
+        Player.Entity.Pos.Yaw = 0;
 
         Pile(P(9, 0, 0), "game:stick", 17);
         Assert.False(Use(P(9, 0, 0)));
@@ -428,6 +434,15 @@ public class JobTests : ModTest
         Use(P(9, 0, 0), 3);
         Assert.True(nails.Empty);
         Assert.Equal("loggingmod:sawhorseadvanced-birch-south", CodeAt(P(9, 0, 0)));
+
+        // The storage rack frame's filler cell (east: x - 1) must be free too; a pile there stays.
+        Set(P(18, 0, 0), "loggingmod:plankframe-pine-east");
+        Pile(P(17, 0, 0), "game:stick", 5);
+        Hold("game:rod-iron", 4);
+        Assert.False(Use(P(18, 0, 0)));
+        Assert.Equal(4, Player.ActiveHotbarSlot.StackSize);
+        Assert.Equal("loggingmod:plankframe-pine-east", CodeAt(P(18, 0, 0)));
+        Assert.Equal("game:groundstorage", CodeAt(P(17, 0, 0)));
 
         Set(P(12, 0, 0), "loggingmod:plankframe-pine-south");
         Hold("game:rod-iron", 4);
