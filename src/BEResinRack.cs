@@ -211,6 +211,8 @@ namespace LoggingMod
             _resinDrainedMl = 0f;
             _charHeatSeconds = 0f;
             _charred = false;
+            // The tick no longer runs without a trunk, so the draining flag is cleared here.
+            _syncedIsActivelyDraining = _wasActivelyDraining = false;
             InvalidateMesh();
             MarkDirty(true);
             return stack;

@@ -77,8 +77,9 @@ namespace LoggingMod
 
             // Always suppress this client's restart -- covers the case where the server's
             // swap is slow, so secondsUsed reached the threshold but the block is still
-            // this frame for a few more frames. Cost: ~300ms of no new holds.
-            _suppressStartUntilMs = Environment.TickCount64 + 300;
+            // this frame for a few more frames. Cost: ~300ms of no new holds. The server's
+            // block is shared by every player, so it is not suppressed there.
+            if (world.Side == EnumAppSide.Client) _suppressStartUntilMs = Environment.TickCount64 + 300;
 
             if (world.Side != EnumAppSide.Server) return;
 

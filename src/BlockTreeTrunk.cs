@@ -460,9 +460,13 @@ namespace LoggingMod
                 Block sapling = world.GetBlock(new AssetLocation($"game:sapling-{cleanWood}-free"));
                 if (sapling == null || sapling.Id == 0) return;
 
-                // The branch variant is not swapped here, even if this brings the count to zero.
+                // Taking the last branches swaps to the bare trunk, as the knife does.
                 shearsBe.BranchCount -= SaplingBranchCost;
                 shearsBe.MarkDirty(true);
+                var branchedBlock = world.BlockAccessor.GetBlock(blockSel.Position);
+                var bareTrunk = world.GetBlock(new AssetLocation(branchedBlock.Code.ToString().Replace("-yes-", "-no-")));
+                if (shearsBe.BranchCount == 0 && bareTrunk != null && bareTrunk.Id != 0)
+                    world.BlockAccessor.ExchangeBlock(bareTrunk.Id, blockSel.Position);
 
                 SpawnTowardPlayer(world, byPlayer, blockSel.Position, new ItemStack(sapling, 1));
                 // Optional hook: a second sapling.

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using Vintagestory.API.Client;
 using Vintagestory.API.Common;
 
@@ -14,8 +15,8 @@ public class HarvestHoldInteraction
     private readonly Func<IWorldAccessor, IPlayer, BlockSelection, bool> _isEligible;
     private readonly float _holdDuration;
     // The start may re-fire right after a completed harvest while the button is still
-    // held — must not restart a fresh hold.
-    private long _suppressStartUntilMs;
+    // held — must not restart a fresh hold. Kept per player, as one instance serves them all.
+    private readonly ConcurrentDictionary<IPlayer, long> _suppressStartUntilMs = new();
     private readonly HeldInteractionProgressBar _progress = new();
 
     public HarvestHoldInteraction(
@@ -30,7 +31,7 @@ public class HarvestHoldInteraction
     {
         // TickCount64 is a monotonic time in milliseconds and is not affected by changes to the
         // wall clock.
-        if (Environment.TickCount64 < _suppressStartUntilMs)
+        if (_suppressStartUntilMs.TryGetValue(byPlayer, out long until) && Environment.TickCount64 < until)
         {
             return false;
         }
@@ -64,7 +65,7 @@ public class HarvestHoldInteraction
         }
         // The suppression is set on both sides before the side check, so a restart that fires
         // straight after completion is blocked on the client as well.
-        _suppressStartUntilMs = Environment.TickCount64 + 300L;
+        _suppressStartUntilMs[byPlayer] = Environment.TickCount64 + 300L;
         if (world.Side != EnumAppSide.Server)
         {
             return false;

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using Vintagestory.API.Client;
 using Vintagestory.API.Common;
 
@@ -21,8 +22,9 @@ namespace LoggingMod
 
         // The server calls OnHeldInteractStart every tick while right-click is
         // held. Without this, a completed hold immediately re-arms the
-        // interaction on the next tick, rebinding the next set of inputs.
-        private long _suppressStartUntilMs;
+        // interaction on the next tick, rebinding the next set of inputs. Kept per
+        // player, as one instance serves them all.
+        private readonly ConcurrentDictionary<IPlayer, long> _suppressStartUntilMs = new();
 
         public NailBindInteraction(Func<string, bool> isValidMaterial, int requiredCount, float holdDuration, EnumTool? requiredOffhandTool = EnumTool.Hammer)
         {
@@ -36,7 +38,7 @@ namespace LoggingMod
         {
             // Inside the suppression window a new start is refused even when the player is still
             // eligible.
-            if (Environment.TickCount64 < _suppressStartUntilMs) return false;
+            if (_suppressStartUntilMs.TryGetValue(byPlayer, out long until) && Environment.TickCount64 < until) return false;
             return IsEligible(byPlayer);
         }
 
@@ -81,7 +83,7 @@ namespace LoggingMod
 
             // Suppression is armed on both sides and before the server check, so the client also
             // refuses to re-arm for 300 ms.
-            _suppressStartUntilMs = Environment.TickCount64 + 300L;
+            _suppressStartUntilMs[byPlayer] = Environment.TickCount64 + 300L;
 
             // Only the server consumes material; the client always returns false here.
             if (world.Side != EnumAppSide.Server) return false;
