@@ -172,12 +172,12 @@ namespace LoggingMod
             }
             else if (IsResinCapable(_trunk))
             {
-                var invAtMelt = new TreeTrunkInventory(Api, null);
-                invAtMelt.FromTreeAttributes(_trunk.Attributes);
+                var trunkInventory = new TreeTrunkInventory(Api, null);
+                trunkInventory.FromTreeAttributes(_trunk.Attributes);
                 var cfg = LoggingConfig.Current;
                 int leakyCount = _trunk.Attributes.GetInt("resinLogCount", 0);
                 // Example: 10 logs at 5 ml plus 2 leaky at 20 ml gives 90 ml.
-                _resinMaxMl = invAtMelt.LogCount * cfg.MlPerLog + leakyCount * cfg.MlPerLeakyLog;
+                _resinMaxMl = trunkInventory.LogCount * cfg.MlPerLog + leakyCount * cfg.MlPerLeakyLog;
                 // Saved on the stack so the capacity stays fixed across later placements.
                 _trunk.Attributes.SetFloat("resinMaxMl", _resinMaxMl);
             }
@@ -239,11 +239,11 @@ namespace LoggingMod
         public int TryExtractResin()
         {
             // Example: 250 ml banked at 100 ml per unit yields 2 units and leaves 50 ml.
-            int globs = (int)(_bankedMl / LoggingConfig.Current.MlPerResinUnit);
-            if (globs <= 0) return 0;
-            _bankedMl -= globs * LoggingConfig.Current.MlPerResinUnit;
+            int units = (int)(_bankedMl / LoggingConfig.Current.MlPerResinUnit);
+            if (units <= 0) return 0;
+            _bankedMl -= units * LoggingConfig.Current.MlPerResinUnit;
             MarkDirty(true);
-            return globs;
+            return units;
         }
 
         // ------------------------------------------------------------------
@@ -389,7 +389,7 @@ namespace LoggingMod
         /// with the banked fraction of MlPerResinUnit and rotated to the
         /// rack's facing. Returns null when nothing is banked.
         /// </summary>
-        Vintagestory.API.Client.MeshData BuildFillIndicatorMesh(ITesselatorAPI tess)
+        MeshData BuildFillIndicatorMesh(ITesselatorAPI tess)
         {
             float threshold = LoggingConfig.Current.MlPerResinUnit;
             // Clamped to 1 so surplus past one unit does not raise it further. A zero unit size
@@ -442,15 +442,15 @@ namespace LoggingMod
         {
             // Look up the placed log block for the wood type, preferring the
             // "ns" orientation.
-            var grownWood = wood.StartsWith("grown-") ? wood.Substring("grown-".Length) : wood;
+            var baseWood = wood.StartsWith("grown-") ? wood.Substring("grown-".Length) : wood;
             // Falls back to the default orientation when no "ns" log block exists; id 0 counts as
             // missing.
-            var logCode = TreeManager.Instance?.GetPlacedLogCode(grownWood, "ns");
+            var logCode = TreeManager.Instance?.GetPlacedLogCode(baseWood, "ns");
             var logBlock = logCode != null ? Api.World.GetBlock(logCode) : null;
             if (logBlock == null || logBlock.Id == 0)
             {
-                var log0Code = TreeManager.Instance?.GetPlacedLogCode(grownWood);
-                logBlock = log0Code != null ? Api.World.GetBlock(log0Code) : null;
+                var uprightLogCode = TreeManager.Instance?.GetPlacedLogCode(baseWood);
+                logBlock = uprightLogCode != null ? Api.World.GetBlock(uprightLogCode) : null;
             }
             if (logBlock == null || logBlock.Id == 0) return null;
 

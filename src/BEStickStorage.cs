@@ -160,17 +160,17 @@ namespace LoggingMod
                 int countInLayer = Math.Min(SticksPerLayer, visualCount - stickLayer * SticksPerLayer);
                 float startOffsetX = (countInLayer - 1) / 2f;
                 // Yaw from -4 to 4 degrees, deterministic per index so rebuilds look identical.
-                float randomOffsetZ = ((i * 41) % 9) - 4;
+                float yawDeg = ((i * 41) % 9) - 4;
                 // Tilt from -90 to 90 degrees, again fixed per index.
-                float z = (i * 67) % 181 - 90;
+                float tiltDeg = (i * 67) % 181 - 90;
                 // Example: six sticks sit at offsets -0.35 to 0.35.
-                float rotZOffset = (stickIdx - startOffsetX) * StickSpacing;
+                float offsetZ = (stickIdx - startOffsetX) * StickSpacing;
                 float layerYOffset = stickLayer * 0.12f;
 
                 instance.Scale(new Vec3f(0.5f, 0.5f, 0.5f), 1f, 1f, StickFootprintScale);
-                instance.Rotate(new Vec3f(0.5f, 0.05f, 0.5f), z * GameMath.DEG2RAD, 0f, 0f);
-                instance.Rotate(new Vec3f(0.5f, 0.5f, 0.5f), 0f, randomOffsetZ * GameMath.DEG2RAD, 0f);
-                instance.Translate(0f, layerYOffset, rotZOffset);
+                instance.Rotate(new Vec3f(0.5f, 0.05f, 0.5f), tiltDeg * GameMath.DEG2RAD, 0f, 0f);
+                instance.Rotate(new Vec3f(0.5f, 0.5f, 0.5f), 0f, yawDeg * GameMath.DEG2RAD, 0f);
+                instance.Translate(0f, layerYOffset, offsetZ);
 
                 bunch.AddMeshData(instance);
             }

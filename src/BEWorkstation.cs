@@ -19,7 +19,7 @@ namespace LoggingMod
     {
         public TreeTrunkInventory Inventory { get; private set; } = null!;
         private volatile MeshData? _logMesh;
-        private string _lastMeshedWoodType;
+        private string _lastMeshedKey;
         private static Shape _firewoodShape;
 
         public override void Initialize(ICoreAPI api)
@@ -55,10 +55,10 @@ namespace LoggingMod
             // "firewood" cache key contains no dash, so it never equals a wood-facing key.
             if (Inventory.LoadedFromFirewood)
             {
-                if (_logMesh == null || _lastMeshedWoodType != "firewood")
+                if (_logMesh == null || _lastMeshedKey != "firewood")
                 {
                     _logMesh = BuildFirewoodMesh(tessThreadTesselator);
-                    _lastMeshedWoodType = "firewood";
+                    _lastMeshedKey = "firewood";
                 }
                 if (_logMesh != null)
                     mesher.AddMeshData(_logMesh, 1);
@@ -71,10 +71,10 @@ namespace LoggingMod
             var facing = Block.Variant.ContainsKey("side") ? Block.Variant["side"] : "north";
             // The facing is part of the key so turning the block rebuilds the mesh.
             var currentKey = woodType + "-" + facing;
-            if (_logMesh == null || _lastMeshedWoodType != currentKey)
+            if (_logMesh == null || _lastMeshedKey != currentKey)
             {
                 _logMesh = BuildLogMesh(tessThreadTesselator, woodType, facing);
-                _lastMeshedWoodType = currentKey;
+                _lastMeshedKey = currentKey;
             }
             if (_logMesh != null)
                 mesher.AddMeshData(_logMesh, 1);
@@ -182,7 +182,7 @@ namespace LoggingMod
             return mesh;
         }
 
-        public void InvalidateMesh() { _logMesh = null; _lastMeshedWoodType = null; }
+        public void InvalidateMesh() { _logMesh = null; _lastMeshedKey = null; }
 
         /// <summary>Removes one log from inventory.</summary>
         public void TakeOne()

@@ -43,8 +43,8 @@ public class BlockPlankFrame : Block
             {
                 // The north variant is probed before anything is consumed, so a missing sawhorse
                 // block for this wood leaves the logs and frame untouched.
-                var fillerForward = world.GetBlock(new AssetLocation($"loggingmod:standardsawhorseframe-{wood}-north"));
-                if (fillerForward == null || fillerForward.Id == 0) return false;
+                var northFrame = world.GetBlock(new AssetLocation($"loggingmod:standardsawhorseframe-{wood}-north"));
+                if (northFrame == null || northFrame.Id == 0) return false;
 
                 byPlayer.InventoryManager.ActiveHotbarSlot!.TakeOut(RequiredDebarkedLogs);
                 byPlayer.InventoryManager.ActiveHotbarSlot!.MarkDirty();
@@ -55,11 +55,11 @@ public class BlockPlankFrame : Block
                 BlockFacing facing = GetFacing(block);
 
                 // An unknown facing code falls back to the north variant probed above.
-                var fillerForm = world.GetBlock(new AssetLocation($"loggingmod:standardsawhorseframe-{wood}-{facing.Code}")) ?? fillerForward;
+                var sawhorseFrame = world.GetBlock(new AssetLocation($"loggingmod:standardsawhorseframe-{wood}-{facing.Code}")) ?? northFrame;
                 var fillerPos = SawhorseFrameHelpers.GetFillerPosForward(blockSel.Position, facing);
-                if (!world.BlockAccessor.GetBlock(fillerPos).IsReplacableBy(fillerForm))
+                if (!world.BlockAccessor.GetBlock(fillerPos).IsReplacableBy(sawhorseFrame))
                 {
-                    // Filler column not clear - restore the exemplar and return the debarked logs.
+                    // Filler column not clear - restore the frame and return the debarked logs.
                     var debarkedLogCode = TreeManager.Instance?.GetDebarkedLogCode(wood);
                     var debarkedLog = debarkedLogCode != null ? world.GetBlock(debarkedLogCode) : null;
                     var slot = byPlayer.InventoryManager.ActiveHotbarSlot!;
@@ -82,7 +82,7 @@ public class BlockPlankFrame : Block
                 // The placement is aimed at the frame's own cell from above, so the sawhorse takes
                 // over that cell and its filler.
                 var blockSelection = new BlockSelection { Position = blockSel.Position.Copy(), Face = BlockFacing.UP };
-                fillerForm.DoPlaceBlock(world, byPlayer, blockSelection, null);
+                sawhorseFrame.DoPlaceBlock(world, byPlayer, blockSelection, null);
                 world.PlaySoundAt(new AssetLocation("sounds/block/wood"), blockSel.Position, 0.0, byPlayer, true, 16, 1f);
             }
 
@@ -99,14 +99,14 @@ public class BlockPlankFrame : Block
             if (world.Side == EnumAppSide.Server)
             {
                 BlockFacing facing = GetFacing(block);
-                var filler =
+                var rackFrame =
                     world.GetBlock(new AssetLocation($"loggingmod:storagerackframe-{wood}-{facing.Code}")) ??
                     world.GetBlock(new AssetLocation($"loggingmod:storagerackframe-{wood}-north"));
-                if (filler == null || filler.Id == 0) return false;
+                if (rackFrame == null || rackFrame.Id == 0) return false;
 
                 // As in the log branch, a taken filler cell leaves the rods and frame untouched.
                 var fillerPos = SawhorseFrameHelpers.GetFillerPosForward(blockSel.Position, facing);
-                if (!world.BlockAccessor.GetBlock(fillerPos).IsReplacableBy(filler))
+                if (!world.BlockAccessor.GetBlock(fillerPos).IsReplacableBy(rackFrame))
                 {
                     if (byPlayer is IServerPlayer sp)
                         sp.SendIngameError("", "Not enough space here");
@@ -120,7 +120,7 @@ public class BlockPlankFrame : Block
                 world.BlockAccessor.SetBlock(0, blockSel.Position);
 
                 var blockSelection = new BlockSelection { Position = blockSel.Position.Copy(), Face = BlockFacing.UP };
-                filler.DoPlaceBlock(world, byPlayer, blockSelection, null);
+                rackFrame.DoPlaceBlock(world, byPlayer, blockSelection, null);
                 world.PlaySoundAt(new AssetLocation("sounds/block/metal"), blockSel.Position, 0.0, byPlayer, true, 16, 1f);
             }
 

@@ -113,7 +113,7 @@ public class BlockSawhorse : BlockWorkstation
     }
 
     // Consumes two logs and gives one output.
-    protected static bool ProduceTwoConsumeTwo(IWorldAccessor world, IPlayer byPlayer, BlockSelection blockSel, BEWorkstation be, ItemSlot toolSlot, ItemStack output, string sound)
+    protected static bool ProduceOneConsumeTwo(IWorldAccessor world, IPlayer byPlayer, BlockSelection blockSel, BEWorkstation be, ItemSlot toolSlot, ItemStack output, string sound)
     {
         if (output == null) return false;
         // Same client short-circuit as ProduceOne, so the two TakeOne calls run only on the

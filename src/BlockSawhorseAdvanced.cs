@@ -35,20 +35,20 @@ public class BlockSawhorseAdvanced : BlockSawhorse
                         GetDebarkedLogOutput(world, be.Inventory.WoodType), "sounds/block/wood");
                 // Two or more logs: exactly two are consumed for AdvancedSawhorseDebarkYield, e.g.
                 // yield 5 means 2 logs become 5.
-                return ProduceTwoConsumeTwo(world, byPlayer, blockSel, be, toolSlot,
+                return ProduceOneConsumeTwo(world, byPlayer, blockSel, be, toolSlot,
                     GetDebarkedLogOutput(world, be.Inventory.WoodType, LoggingConfig.Current.AdvancedSawhorseDebarkYield),
                     "sounds/block/wood");
             case EnumTool.Axe:
                 if (be.Inventory.LoadedFromLogs)
                     return ProduceOne(world, byPlayer, blockSel, be, toolSlot,
                         GetLogOutput(world, be.Inventory.WoodType), "sounds/block/wood");
-                // Mirrors the debark branch; without these guards ProduceTwoConsumeTwo would take
+                // Mirrors the debark branch; without these guards ProduceOneConsumeTwo would take
                 // two logs from a one-log load.
                 if (be.Inventory.LogCount < 2)
                     return ProduceOne(world, byPlayer, blockSel, be, toolSlot,
                         GetLogOutput(world, be.Inventory.WoodType), "sounds/block/wood");
                 // two logs loaded - consume both and give a bonus
-                return ProduceTwoConsumeTwo(world, byPlayer, blockSel, be, toolSlot,
+                return ProduceOneConsumeTwo(world, byPlayer, blockSel, be, toolSlot,
                     GetLogOutput(world, be.Inventory.WoodType, LoggingConfig.Current.AdvancedSawhorseLogYield),
                     "sounds/block/wood");
 

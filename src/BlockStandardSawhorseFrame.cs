@@ -46,18 +46,18 @@ namespace LoggingMod
                 {
                     // The clicked block may be the filler half, so the controller position is
                     // resolved first and the wood, facing and filler are all read from it.
-                    BlockPos myClickedPos = SawhorseFrameHelpers.ResolveControllerPos(world, blockSel.Position, "standardsawhorseframe");
-                    Block controllerBlock = world.BlockAccessor.GetBlock(myClickedPos);
+                    BlockPos controllerPos = SawhorseFrameHelpers.ResolveControllerPos(world, blockSel.Position, "standardsawhorseframe");
+                    Block controllerBlock = world.BlockAccessor.GetBlock(controllerPos);
 
                     // If resolving led to some other block, nothing is consumed.
                     if (!controllerBlock.Code.Path.StartsWith("standardsawhorseframe")) return false;
 
                     string wood = controllerBlock.Variant.ContainsKey("wood") ? controllerBlock.Variant["wood"] : "oak";
-                    BlockFacing oldFacing = SawhorseFrameHelpers.ResolveFacing(controllerBlock, byPlayer);
+                    BlockFacing facing = SawhorseFrameHelpers.ResolveFacing(controllerBlock, byPlayer);
 
                     // An unknown wood or facing variant falls back to the oak, north-facing
                     // advanced frame rather than failing.
-                    Block advancedBlock = world.GetBlock(new AssetLocation($"loggingmod:advancedsawhorseframea-{wood}-{oldFacing.Code}"))
+                    Block advancedBlock = world.GetBlock(new AssetLocation($"loggingmod:advancedsawhorseframea-{wood}-{facing.Code}"))
                                           ?? world.GetBlock(new AssetLocation("loggingmod:advancedsawhorseframea-oak-north"));
 
                     if (advancedBlock == null || advancedBlock.Id == 0) return false;
@@ -67,10 +67,10 @@ namespace LoggingMod
                     slot.TakeOut(RequiredPlates);
                     slot.MarkDirty();
 
-                    BlockPos fillerPos = SawhorseFrameHelpers.GetFillerPosForward(myClickedPos, oldFacing);
+                    BlockPos fillerPos = SawhorseFrameHelpers.GetFillerPosForward(controllerPos, facing);
 
                     SawhorseFrameHelpers.ReplaceMultiblock(
-                        world, byPlayer, myClickedPos, fillerPos, advancedBlock, "sounds/block/metal");
+                        world, byPlayer, controllerPos, fillerPos, advancedBlock, "sounds/block/metal");
                 }
 
                 (byPlayer as IClientPlayer)?.TriggerFpAnimation(EnumHandInteract.HeldItemInteract);
@@ -104,8 +104,8 @@ namespace LoggingMod
             // point the nails are already spent.
             if (!NailBind.TryComplete(world, byPlayer, secondsUsed)) return;
 
-            BlockPos myClickedPos = SawhorseFrameHelpers.ResolveControllerPos(world, blockSel.Position, "standardsawhorseframe");
-            Block controllerBlock = world.BlockAccessor.GetBlock(myClickedPos);
+            BlockPos controllerPos = SawhorseFrameHelpers.ResolveControllerPos(world, blockSel.Position, "standardsawhorseframe");
+            Block controllerBlock = world.BlockAccessor.GetBlock(controllerPos);
 
             if (!controllerBlock.Code.Path.StartsWith("standardsawhorseframe")) return;
 
@@ -116,23 +116,23 @@ namespace LoggingMod
             // "metalnailsandstrips-tinbronze" gives "tinbronze".
             string metal = path.Contains("-") ? path.Substring(path.LastIndexOf('-') + 1) : "copper";
 
-            BlockFacing oldFacing = SawhorseFrameHelpers.ResolveFacing(controllerBlock, byPlayer);
+            BlockFacing facing = SawhorseFrameHelpers.ResolveFacing(controllerBlock, byPlayer);
 
-            Block bindedBlock = world.GetBlock(new AssetLocation($"loggingmod:sawhorsestandard-{wood}-{metal}-{oldFacing.Code}"));
+            Block sawhorseBlock = world.GetBlock(new AssetLocation($"loggingmod:sawhorsestandard-{wood}-{metal}-{facing.Code}"));
 
             // Unlike the plate path, there is no fallback variant here, and the nails are already
             // gone, so only a warning is logged.
-            if (bindedBlock == null || bindedBlock.Id == 0)
+            if (sawhorseBlock == null || sawhorseBlock.Id == 0)
             {
                 world.Logger.Warning("[LoggingMod] Missing sawhorsestandard variant for wood={0} metal={1} facing={2} — nails consumed, frame not converted.",
-                    wood, metal, oldFacing.Code);
+                    wood, metal, facing.Code);
                 return;
             }
 
-            BlockPos fillerPos = SawhorseFrameHelpers.GetFillerPosForward(myClickedPos, oldFacing);
+            BlockPos fillerPos = SawhorseFrameHelpers.GetFillerPosForward(controllerPos, facing);
 
             SawhorseFrameHelpers.ReplaceMultiblock(
-                world, byPlayer, myClickedPos, fillerPos, bindedBlock, "sounds/block/planks");
+                world, byPlayer, controllerPos, fillerPos, sawhorseBlock, "sounds/block/planks");
         }
 
         public override ItemStack[] GetDrops(IWorldAccessor world, BlockPos pos, IPlayer byPlayer, float dropQuantityMultiplier = 1)

@@ -149,13 +149,13 @@ namespace LoggingMod
                 return false;
             }
 
-            var clickedBlock = itemstack.Block;
+            var heldBlock = itemstack.Block;
             // A size variant on the held block takes precedence over the log count. The size is
             // only computed from logs when the block has no size variant.
-            string size = clickedBlock?.Variant?.ContainsKey("size") == true ? clickedBlock.Variant["size"] : null;
+            string size = heldBlock?.Variant?.ContainsKey("size") == true ? heldBlock.Variant["size"] : null;
             string computedSize = size ?? GetSizeClass(logCount);
-            string branches = clickedBlock?.Variant?.ContainsKey("branches") == true
-                ? clickedBlock.Variant["branches"]
+            string branches = heldBlock?.Variant?.ContainsKey("branches") == true
+                ? heldBlock.Variant["branches"]
                 : "no";
 
             // A trunk can only be placed with "yes" if it actually has branches to
@@ -408,17 +408,17 @@ namespace LoggingMod
                 // Branches gone: swap to the bare trunk.
                 if (be.BranchCount == 0)
                 {
-                    var bareBlock = world.BlockAccessor.GetBlock(blockSel.Position);
+                    var currentBlock = world.BlockAccessor.GetBlock(blockSel.Position);
                     // The defaults are only used when a variant is missing. In that case the "no"
                     // code may not resolve, and the exchange is skipped.
-                    string wood = bareBlock.Variant.ContainsKey("wood") ? bareBlock.Variant["wood"] : "oak";
-                    string size = bareBlock.Variant.ContainsKey("size") ? bareBlock.Variant["size"] : "xs";
-                    string side = bareBlock.Variant.ContainsKey("side") ? bareBlock.Variant["side"] : "north";
+                    string wood = currentBlock.Variant.ContainsKey("wood") ? currentBlock.Variant["wood"] : "oak";
+                    string size = currentBlock.Variant.ContainsKey("size") ? currentBlock.Variant["size"] : "xs";
+                    string side = currentBlock.Variant.ContainsKey("side") ? currentBlock.Variant["side"] : "north";
                     var noBranchCode = new AssetLocation($"loggingmod:treetrunk-{wood}-{size}-no-{side}");
                     var noBranchBlock = world.GetBlock(noBranchCode);
                     // ExchangeBlock keeps the block entity, so the inventory survives the swap. It
                     // is skipped when the block is already bare.
-                    if (noBranchBlock != null && noBranchBlock.Id != 0 && noBranchBlock.Id != bareBlock.Id)
+                    if (noBranchBlock != null && noBranchBlock.Id != 0 && noBranchBlock.Id != currentBlock.Id)
                         world.BlockAccessor.ExchangeBlock(noBranchBlock.Id, blockSel.Position);
                 }
 
@@ -502,12 +502,11 @@ namespace LoggingMod
                 Block logBlock = world.GetBlock(logAsset);
                 if (logBlock == null || logBlock.Id == 0) return;
 
-                // Takes two logs whenever at least two remain, otherwise one. The flag is true
-                // when two are taken, not when the last log goes. With 5 logs the trunk drops to
-                // 3; with 1 log it drops to 0.
-                bool lastLog = be.Inventory.LogCount >= 2;
+                // Takes two logs whenever at least two remain, otherwise one. With 5 logs the
+                // trunk drops to 3; with 1 log it drops to 0.
+                bool takeTwo = be.Inventory.LogCount >= 2;
                 be.Inventory.DecrementOne();
-                if (lastLog) be.Inventory.DecrementOne(); // two logs are taken when available
+                if (takeTwo) be.Inventory.DecrementOne();
                 // Once the log count reaches zero this clears the whole multiblock, but the block
                 // entity reference is still used below for MarkDirty.
                 UpdateTrunkBlock(world, blockSel.Position, be);
@@ -633,10 +632,9 @@ namespace LoggingMod
             if (trunk != null && !trunk.Inventory.Empty)
             {
                 var currentBlock = world.BlockAccessor.GetBlock(pos);
-                // This reads the branches variant, not size. The size is derived from the log
-                // count.
-                string sizeVariant = currentBlock.Variant.ContainsKey("branches") ? currentBlock.Variant["branches"] : "no";
-                var dropBlock = GetTrunkItemBlock(world, trunk.Inventory.WoodType, trunk.Inventory.LogCount, sizeVariant);
+                // The size is derived from the log count.
+                string branchVariant = currentBlock.Variant.ContainsKey("branches") ? currentBlock.Variant["branches"] : "no";
+                var dropBlock = GetTrunkItemBlock(world, trunk.Inventory.WoodType, trunk.Inventory.LogCount, branchVariant);
                 if (dropBlock != null)
                 {
                     var dropStack = new ItemStack(dropBlock, 1);
@@ -656,8 +654,8 @@ namespace LoggingMod
             if (trunk != null && !trunk.Inventory.Empty)
             {
                 var currentBlock = world.BlockAccessor.GetBlock(pos);
-                string sizeVariant = currentBlock.Variant.ContainsKey("branches") ? currentBlock.Variant["branches"] : "no";
-                var dropBlock = GetTrunkItemBlock(world, trunk.Inventory.WoodType, trunk.Inventory.LogCount, sizeVariant);
+                string branchVariant = currentBlock.Variant.ContainsKey("branches") ? currentBlock.Variant["branches"] : "no";
+                var dropBlock = GetTrunkItemBlock(world, trunk.Inventory.WoodType, trunk.Inventory.LogCount, branchVariant);
                 if (dropBlock != null)
                 {
                     var pickStack = new ItemStack(dropBlock, 1);

@@ -220,18 +220,18 @@ public abstract class BlockWorkstation : Block
         bool requireDebranched = cfg.RequireBranchRemovalForProcessing;
         // Under the branch-removal setting only debranched trunks qualify, so auto-loading never
         // bypasses the check used for a trunk held in hand.
-        var si = FindTrunkSlot(byPlayer, requireDebranched);
-        if (si?.Itemstack == null) return false;
+        var trunkSlot = FindTrunkSlot(byPlayer, requireDebranched);
+        if (trunkSlot?.Itemstack == null) return false;
 
-        var trunkStack = si.Itemstack;
+        var trunkStack = trunkSlot.Itemstack;
 
         if (world.Side == EnumAppSide.Server)
         {
             be.Inventory.FromTreeAttributes(trunkStack.Attributes);
             be.InvalidateMesh();
             be.MarkDirty(redrawOnClient: true);
-            si.TakeOutWhole();
-            si.MarkDirty();
+            trunkSlot.TakeOutWhole();
+            trunkSlot.MarkDirty();
             world.PlaySoundAt(new AssetLocation("sounds/block/wood"), be.Pos, 0, byPlayer, true, 16f, InteractDuration);
         }
 

@@ -208,10 +208,10 @@ public class Core : ModSystem
         BlockSelection blockSel,
         ItemSlot activeSlot)
     {
-        var ibec = _sapi.World.BlockAccessor.GetBlockEntity(blockSel.Position) as IBlockEntityContainer;
-        if (ibec == null) return true;
+        var container = _sapi.World.BlockAccessor.GetBlockEntity(blockSel.Position) as IBlockEntityContainer;
+        if (container == null) return true;
 
-        var inv = ibec.Inventory;
+        var inv = container.Inventory;
         ItemSlot stickSlot = null;
         for (int i = 0; i < inv.Count; i++)
         {
@@ -260,10 +260,10 @@ public class Core : ModSystem
         BlockSelection blockSel,
         ItemSlot activeSlot)
     {
-        var ibec = _sapi.World.BlockAccessor.GetBlockEntity(blockSel.Position) as IBlockEntityContainer;
-        if (ibec == null) return true;
+        var container = _sapi.World.BlockAccessor.GetBlockEntity(blockSel.Position) as IBlockEntityContainer;
+        if (container == null) return true;
 
-        var inv = ibec.Inventory;
+        var inv = container.Inventory;
         ItemSlot stickSlot = null;
         for (int i = 0; i < inv.Count; i++)
         {
@@ -347,10 +347,10 @@ public class Core : ModSystem
         BlockSelection blockSel,
         ItemSlot activeSlot)
     {
-        var ibec = _sapi.World.BlockAccessor.GetBlockEntity(blockSel.Position) as IBlockEntityContainer;
-        if (ibec == null) return true;
+        var container = _sapi.World.BlockAccessor.GetBlockEntity(blockSel.Position) as IBlockEntityContainer;
+        if (container == null) return true;
 
-        var inv = ibec.Inventory;
+        var inv = container.Inventory;
         ItemSlot plankSlot = null;
         for (int i = 0; i < inv.Count; i++)
         {
@@ -372,20 +372,20 @@ public class Core : ModSystem
 
         BlockFacing frameFacing = BlockFacing.HorizontalFromAngle(byPlayer.Entity.Pos.Yaw).Opposite;
 
-        Block framePlank = _sapi.World.GetBlock(
+        Block plankFrame = _sapi.World.GetBlock(
             new AssetLocation($"loggingmod:plankframe-{plankWood}-{frameFacing.Code}"));
         // A missing wood or facing variant falls back to the oak north frame.
-        if (framePlank == null)
+        if (plankFrame == null)
         {
-            framePlank = _sapi.World.GetBlock(
+            plankFrame = _sapi.World.GetBlock(
                 new AssetLocation("loggingmod:plankframe-oak-north"));
         }
-        if (framePlank == null || framePlank.Id == 0) return true;
+        if (plankFrame == null || plankFrame.Id == 0) return true;
 
         // The filler position is computed from the same facing used to pick the frame variant, so
         // the check and the placement agree.
         BlockPos fillerPos = SawhorseFrameHelpers.GetFillerPosForward(blockSel.Position, frameFacing);
-        if (!_sapi.World.BlockAccessor.GetBlock(fillerPos).IsReplacableBy(framePlank))
+        if (!_sapi.World.BlockAccessor.GetBlock(fillerPos).IsReplacableBy(plankFrame))
         {
             byPlayer.SendIngameError("", "Not enough space to build a sawhorse here");
             return true;
@@ -401,7 +401,7 @@ public class Core : ModSystem
             Position = blockSel.Position.Copy(),
             Face = BlockFacing.UP
         };
-        framePlank.DoPlaceBlock(_sapi.World, byPlayer, bs, null);
+        plankFrame.DoPlaceBlock(_sapi.World, byPlayer, bs, null);
 
         _sapi.World.PlaySoundAt(new AssetLocation("sounds/block/planks"), blockSel.Position, 0, byPlayer, true, 16, 0.75f);
 

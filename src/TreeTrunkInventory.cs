@@ -99,9 +99,9 @@ namespace LoggingMod
             var code = TreeManager.Instance?.GetUprightLogCode("placed-" + woodType)
                     ?? TreeManager.Instance?.GetUprightLogCode("grown-" + woodType)
                     ?? TreeManager.Instance?.GetUprightLogCode(woodType);
-            var item = code != null ? Api.World.GetBlock(code) : null;
-            if (item == null) return false;
-            this[0].Itemstack = new ItemStack(item, count);
+            var logBlock = code != null ? Api.World.GetBlock(code) : null;
+            if (logBlock == null) return false;
+            this[0].Itemstack = new ItemStack(logBlock, count);
             this[0].MarkDirty();
             return true;
         }
