@@ -18,11 +18,7 @@ namespace LoggingMod
     /// </summary>
     public class BETrunkStorage : BlockEntity
     {
-        /// <summary>
-        /// The capacity of 4 is repeated as a literal throughout this class (IsFull, PushTrunk,
-        /// BuildMesh, GetBlockInfo), so change all of them together.
-        /// </summary>
-        private readonly System.Collections.Generic.List<ItemStack> _trunks = new(4);
+        private readonly System.Collections.Generic.List<ItemStack> _trunks = new(BlockTrunkStorage.MaxSlots);
         /// <summary>
         /// Cleared on every change to the contents and rebuilt lazily in OnTesselation.
         /// </summary>
@@ -32,7 +28,7 @@ namespace LoggingMod
         // ── Public API ──────────────────────────────────────────────
         public int TrunkCount => _trunks.Count;
         public bool IsEmpty => _trunks.Count == 0;
-        public bool IsFull => _trunks.Count >= 4;
+        public bool IsFull => _trunks.Count >= BlockTrunkStorage.MaxSlots;
 
         /// <summary>
         /// When the rack is already full the trunk is dropped without any signal, so callers must
@@ -40,7 +36,7 @@ namespace LoggingMod
         /// </summary>
         public void PushTrunk(ItemStack trunk)
         {
-            if (_trunks.Count < 4)
+            if (_trunks.Count < BlockTrunkStorage.MaxSlots)
             {
                 _trunks.Add(trunk);
                 _mesh = null;
@@ -205,7 +201,7 @@ namespace LoggingMod
             // One fixed depth offset per slot, so a given slot always sits at the same stagger.
             float[] staggerOffsets = { 0.05f, -0.04f, -0.06f, 0.03f };
 
-            for (int i = 0; i < _trunks.Count && i < 4; i++)
+            for (int i = 0; i < _trunks.Count && i < BlockTrunkStorage.MaxSlots; i++)
             {
                 var stack = _trunks[i];
                 var woodType = GetWoodType(stack);
@@ -351,10 +347,9 @@ namespace LoggingMod
         {
             base.GetBlockInfo(forPlayer, dsc);
             var count = _trunks.Count;
-            var max = 4;
-            dsc.AppendLine(Lang.Get("loggingmod:trunkstorage-slots", count, max));
+            dsc.AppendLine(Lang.Get("loggingmod:trunkstorage-slots", count, BlockTrunkStorage.MaxSlots));
             // Lists from the top of the pile down, numbered by slot, then pads the list with
-            // empty-slot lines up to 4.
+            // empty-slot lines up to MaxSlots.
             for (int i = count - 1; i >= 0; i--)
             {
                 var wood = GetWoodType(_trunks[i]);
@@ -364,9 +359,9 @@ namespace LoggingMod
                 var sizeName = size ?? "?";
                 dsc.AppendLine(Lang.Get("loggingmod:trunkstorage-entry", i + 1, woodName, sizeName, logs));
             }
-            if (count < max)
+            if (count < BlockTrunkStorage.MaxSlots)
             {
-                for (int i = count; i < max; i++)
+                for (int i = count; i < BlockTrunkStorage.MaxSlots; i++)
                     dsc.AppendLine(Lang.Get("loggingmod:trunkstorage-slot-empty", i + 1));
             }
         }

@@ -18,7 +18,7 @@ public class BlockResinRack : Block
     /// </summary>
     private readonly HarvestHoldInteraction _harvest = new(
         (world, _, sel) => world.BlockAccessor.GetBlockEntity(sel.Position) is BEResinRack { IsReadyToScrape: true },
-        holdDuration: 2f);
+        holdDuration: ResinRackConstants.ScrapeHoldDuration);
     private readonly HeldAnimationController _anim = new();
     /// <summary>
     /// No animation by default, and subclasses may supply one.

@@ -146,7 +146,7 @@ namespace LoggingMod
             if (plank == null) return Array.Empty<ItemStack>();
             // Breaking an unfinished frame returns 36 planks of its own wood, and nothing at all
             // if no plank item is known for that wood.
-            return new ItemStack[] { new ItemStack(plank, 36) };
+            return new ItemStack[] { new ItemStack(plank, StandardSawhorseFrameConstants.RequiredPlanks) };
         }
 
         public override WorldInteraction[] GetPlacedBlockInteractionHelp(IWorldAccessor world, BlockSelection selection, IPlayer forPlayer)
@@ -166,7 +166,7 @@ namespace LoggingMod
                 {
                     ActionLangCode = "loggingmod:wi-standardsawhorseframe-plate",
                     MouseButton = EnumMouseButton.Right,
-                    Itemstacks = plate != null ? new ItemStack[] { new ItemStack(plate, 2) } : Array.Empty<ItemStack>()
+                    Itemstacks = plate != null ? new ItemStack[] { new ItemStack(plate, RequiredPlates) } : Array.Empty<ItemStack>()
                 }
             };
         }

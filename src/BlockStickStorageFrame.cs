@@ -36,7 +36,7 @@ namespace LoggingMod
                 _progress.Clear(world);
                 return false;
             }
-            if (slot.StackSize < 4)
+            if (slot.StackSize < StickStorageFrameConstants.RequiredCattailTops)
             {
                 _progress.Clear(world);
                 return false;
@@ -49,17 +49,17 @@ namespace LoggingMod
             var slot = byPlayer.InventoryManager.ActiveHotbarSlot;
             var path = slot?.Itemstack?.Collectible?.Code?.Path;
             if (string.IsNullOrEmpty(path) || !path.Contains("cattailtop")) return false;
-            if (slot.StackSize < 4) return false;
+            if (slot.StackSize < StickStorageFrameConstants.RequiredCattailTops) return false;
 
             if (byPlayer.Entity.World.Side == EnumAppSide.Client)
             {
                 (byPlayer as IClientPlayer)?.TriggerFpAnimation(EnumHandInteract.HeldItemInteract);
             }
 
-            _progress.Update(world, secondsUsed, 3f);
+            _progress.Update(world, secondsUsed, StickStorageFrameConstants.HoldDuration);
             // Returning false once 3 seconds have passed ends the hold, which then reaches
             // OnBlockInteractStop.
-            return secondsUsed < 3f;
+            return secondsUsed < StickStorageFrameConstants.HoldDuration;
         }
 
         public override bool OnBlockInteractCancel(float secondsUsed, IWorldAccessor world, IPlayer byPlayer, BlockSelection blockSel, EnumItemUseCancelReason cancelReason)
@@ -88,13 +88,13 @@ namespace LoggingMod
             // Item and count are checked again on the server at release, because the hand may have
             // changed since the hold began.
             if (string.IsNullOrEmpty(path) || !path.Contains("cattailtop")) return;
-            if (slot == null || slot.StackSize < 4) return;
+            if (slot == null || slot.StackSize < StickStorageFrameConstants.RequiredCattailTops) return;
 
             var outputBlock = world.GetBlock(new AssetLocation("loggingmod:stickstorage"));
             // Cattail tops are only consumed once the output block is known to exist.
             if (outputBlock == null || outputBlock.Id == 0) return;
 
-            slot.TakeOut(4);
+            slot.TakeOut(StickStorageFrameConstants.RequiredCattailTops);
             slot.MarkDirty();
 
             var pos = blockSel.Position.Copy();
@@ -109,7 +109,7 @@ namespace LoggingMod
         {
             var stick = world.GetItem(new AssetLocation("game:stick"));
             if (stick == null) return Array.Empty<ItemStack>();
-            return new ItemStack[] { new ItemStack(stick, 6) };
+            return new ItemStack[] { new ItemStack(stick, StickStorageFrameConstants.RequiredSticks) };
         }
 
         public override WorldInteraction[] GetPlacedBlockInteractionHelp(IWorldAccessor world, BlockSelection selection, IPlayer forPlayer)
@@ -121,7 +121,7 @@ namespace LoggingMod
                 {
                     ActionLangCode = "loggingmod:wi-stickstorageframe-finish",
                     MouseButton = EnumMouseButton.Right,
-                    Itemstacks = cattailTop != null ? new ItemStack[] { new ItemStack(cattailTop, 4) } : Array.Empty<ItemStack>()
+                    Itemstacks = cattailTop != null ? new ItemStack[] { new ItemStack(cattailTop, StickStorageFrameConstants.RequiredCattailTops) } : Array.Empty<ItemStack>()
                 }
             };
         }

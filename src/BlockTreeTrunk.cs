@@ -223,7 +223,7 @@ namespace LoggingMod
                     be.MarkDirty(true);
                 }
 
-                world.PlaySoundAt(new AssetLocation("sounds/block/wood"), blockSel.Position, 0, byPlayer, true, 16f, ToolHoldDuration);
+                world.PlaySoundAt(new AssetLocation("sounds/block/wood"), blockSel.Position, 0, byPlayer, true, 16f, 0.75f);
             }
 
             return true;
@@ -342,7 +342,7 @@ namespace LoggingMod
                 // lost.
                 if (!byPlayer.InventoryManager.TryGiveItemstack(pickupStack, false))
                     world.SpawnItemEntity(pickupStack, blockSel.Position.ToVec3d().Add(0.5, 0.5, 0.5), null);
-                world.PlaySoundAt(new AssetLocation("sounds/block/wood"), blockSel.Position, 0, byPlayer, true, 16f, ToolHoldDuration);
+                world.PlaySoundAt(new AssetLocation("sounds/block/wood"), blockSel.Position, 0, byPlayer, true, 16f, 0.75f);
                 return true;
             }
 
@@ -516,7 +516,7 @@ namespace LoggingMod
                 var output = new ItemStack(logBlock, offHandHammer ? LoggingConfig.Current.TreeTrunkDebarkYield : LoggingConfig.Current.TreeTrunkLogYield);
                 SpawnTowardPlayer(world, byPlayer, blockSel.Position, output);
                 held.Collectible.DamageItem(world, byPlayer.Entity, slot, 1, true);
-                world.PlaySoundAt(new AssetLocation("sounds/block/wood"), blockSel.Position, 0, byPlayer, true, 16f, ToolHoldDuration);
+                world.PlaySoundAt(new AssetLocation("sounds/block/wood"), blockSel.Position, 0, byPlayer, true, 16f, 0.75f);
                 be.MarkDirty(true);
                 return;
             }

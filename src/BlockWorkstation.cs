@@ -23,8 +23,7 @@ namespace LoggingMod;
 public abstract class BlockWorkstation : Block
 {
     /// <summary>
-    /// Seconds, also passed as the pitch argument of the load sounds; the hold length itself is set
-    /// separately on _harvest.
+    /// Seconds a tool hold on the workstation takes.
     /// </summary>
     private const float InteractDuration = 0.75f;
 
@@ -137,7 +136,7 @@ public abstract class BlockWorkstation : Block
                 be.MarkDirty(redrawOnClient: true);
                 heldSlot.TakeOutWhole();
                 heldSlot.MarkDirty();
-                world.PlaySoundAt(new AssetLocation("sounds/block/wood"), blockSel.Position, 0, byPlayer, true, 16f, InteractDuration);
+                world.PlaySoundAt(new AssetLocation("sounds/block/wood"), blockSel.Position, 0, byPlayer, true, 16f, 0.75f);
             }
             (byPlayer as IClientPlayer)?.TriggerFpAnimation(EnumHandInteract.HeldItemInteract);
             return true;
@@ -158,7 +157,7 @@ public abstract class BlockWorkstation : Block
                 be.MarkDirty(redrawOnClient: true);
                 heldSlot.TakeOut(toConsume);
                 heldSlot.MarkDirty();
-                world.PlaySoundAt(new AssetLocation("sounds/block/wood"), blockSel.Position, 0, byPlayer, true, 16f, InteractDuration);
+                world.PlaySoundAt(new AssetLocation("sounds/block/wood"), blockSel.Position, 0, byPlayer, true, 16f, 0.75f);
             }
             (byPlayer as IClientPlayer)?.TriggerFpAnimation(EnumHandInteract.HeldItemInteract);
             return true;
@@ -232,7 +231,7 @@ public abstract class BlockWorkstation : Block
             be.MarkDirty(redrawOnClient: true);
             trunkSlot.TakeOutWhole();
             trunkSlot.MarkDirty();
-            world.PlaySoundAt(new AssetLocation("sounds/block/wood"), be.Pos, 0, byPlayer, true, 16f, InteractDuration);
+            world.PlaySoundAt(new AssetLocation("sounds/block/wood"), be.Pos, 0, byPlayer, true, 16f, 0.75f);
         }
 
         (byPlayer as IClientPlayer)?.TriggerFpAnimation(EnumHandInteract.HeldItemInteract);
@@ -300,7 +299,7 @@ public abstract class BlockWorkstation : Block
             var w = world.BlockAccessor.GetBlockEntity(sel.Position) as BEWorkstation;
             return w != null && !w.Inventory.Empty && player.InventoryManager.ActiveHotbarSlot?.Itemstack?.Collectible?.Tool != null;
         },
-        0.75f);
+        InteractDuration);
 
     private static readonly HeldAnimationController _anim = new();
 

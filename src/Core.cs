@@ -227,7 +227,7 @@ public class Core : ModSystem
 
         if (stickSlot == null) return true;
         // The count must match exactly; a pile with more or fewer sticks is left unchanged.
-        if (stickSlot.StackSize != 6) return true;
+        if (stickSlot.StackSize != StickStorageFrameConstants.RequiredSticks) return true;
 
         var frameBlock = _sapi.World.GetBlock(new AssetLocation("loggingmod:stickstorageframe"));
         // Id 0 is treated as "not found", so an unresolved frame block leaves the pile intact.

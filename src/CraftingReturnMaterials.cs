@@ -64,11 +64,11 @@ public static class CraftingReturnMaterials
         var list = new List<ItemStack>();
         // When TreeManager.Instance is null, the code is null and the AssetLocation overload skips
         // the stack, so the other materials still drop.
-        AddItem(list, world, TreeManager.Instance?.GetPlankCode(wood), Return(36));
+        AddItem(list, world, TreeManager.Instance?.GetPlankCode(wood), Return(StandardSawhorseFrameConstants.RequiredPlanks));
         AddBlock(list, world, TreeManager.Instance?.GetDebarkedLogCode(wood), Return(2));
         // The string overload is used here, so an unknown metal gives a code that does not
         // resolve, and that stack is skipped.
-        AddItem(list, world, "game:metalnailsandstrips-" + metal, Return(20));
+        AddItem(list, world, "game:metalnailsandstrips-" + metal, Return(StandardSawhorseFrameConstants.RequiredNails));
         return list;
     }
 
@@ -112,8 +112,8 @@ public static class CraftingReturnMaterials
     private static List<ItemStack> StickStorage(IWorldAccessor world)
     {
         var list = new List<ItemStack>();
-        AddItem(list, world, "game:stick", Return(6));
-        AddItem(list, world, "game:cattailtops", Return(4));
+        AddItem(list, world, "game:stick", Return(StickStorageFrameConstants.RequiredSticks));
+        AddItem(list, world, "game:cattailtops", Return(StickStorageFrameConstants.RequiredCattailTops));
         return list;
     }
 
