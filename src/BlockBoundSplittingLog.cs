@@ -47,8 +47,8 @@ namespace LoggingMod
 
             // The off hand hammer wears once per completed binding.
             world.BlockAccessor.ExchangeBlock(advancedBlock.Id, blockSel.Position);
-            (byPlayer.Entity as EntityPlayer)?.LeftHandItemSlot?.Itemstack?.Collectible
-                .DamageItem(world, byPlayer.Entity, (byPlayer.Entity as EntityPlayer)?.LeftHandItemSlot);
+            byPlayer.Entity.LeftHandItemSlot?.Itemstack?.Collectible
+                .DamageItem(world, byPlayer.Entity, byPlayer.Entity.LeftHandItemSlot);
             world.PlaySoundAt(new AssetLocation("sounds/block/anvil"), blockSel.Position, 0, byPlayer);
         }
 

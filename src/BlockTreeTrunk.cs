@@ -426,7 +426,7 @@ namespace LoggingMod
                 if (stickItem != null)
                 {
                     // When the item reports no max stack size, stacks of 64 are assumed.
-                    int maxStack = stickItem.MaxStackSize > 0 ? (int)stickItem.MaxStackSize : 64;
+                    int maxStack = stickItem.MaxStackSize > 0 ? stickItem.MaxStackSize : 64;
                     int remaining = stickCount;
                     while (remaining > 0)
                     {

@@ -31,7 +31,7 @@ public static class CraftingReturnMaterials
         // here.
         var drops = block switch
         {
-            BlockSawhorseAdvanced a => AdvancedSawhorse(world, wood),
+            BlockSawhorseAdvanced   => AdvancedSawhorse(world, wood),
             BlockSawhorseStandard  s => StandardSawhorse(world, wood, s),
             BlockSawhorse           => PrimitiveSawhorse(world),
             BlockAdvancedSplittingLog => AdvancedSplittingLog(world, wood),
