@@ -218,8 +218,8 @@ namespace LoggingMod
                 // does not resolve.
                 if (logBlock == null || logBlock.Id == 0)
                 {
-                    var spCode = TreeManager.Instance?.GetPlacedLogCode(wood);
-                    logBlock = spCode != null ? Api.World.GetBlock(spCode) : null;
+                    var uprightLogCode = TreeManager.Instance?.GetPlacedLogCode(wood);
+                    logBlock = uprightLogCode != null ? Api.World.GetBlock(uprightLogCode) : null;
                 }
                 if (logBlock == null || logBlock.Id == 0) continue;
                 tess.TesselateBlock(logBlock, out var logMesh);

@@ -91,8 +91,8 @@ namespace LoggingMod
 
         private MeshData BuildSplittingLogMesh(ITesselatorAPI tess, string woodType)
         {
-            var wt = woodType.StartsWith("grown-") ? woodType.Substring("grown-".Length) : woodType;
-            AssetLocation placedCode = TreeManager.Instance?.GetPlacedLogCode(wt);
+            var baseWood = woodType.StartsWith("grown-") ? woodType.Substring("grown-".Length) : woodType;
+            AssetLocation placedCode = TreeManager.Instance?.GetPlacedLogCode(baseWood);
             var logBlock = placedCode != null ? Api.World.GetBlock(placedCode) : null;
             if (logBlock == null || logBlock.Id == 0) return null;
 
@@ -107,13 +107,13 @@ namespace LoggingMod
 
         private MeshData BuildSawhorseLogMesh(ITesselatorAPI tess, string woodType, string facing)
         {
-            var wt = woodType.StartsWith("grown-") ? woodType.Substring("grown-".Length) : woodType;
-            AssetLocation placedCode = TreeManager.Instance?.GetPlacedLogCode(wt, "ns");
+            var baseWood = woodType.StartsWith("grown-") ? woodType.Substring("grown-".Length) : woodType;
+            AssetLocation placedCode = TreeManager.Instance?.GetPlacedLogCode(baseWood, "ns");
             var logBlock = placedCode != null ? Api.World.GetBlock(placedCode) : null;
             if (logBlock == null || logBlock.Id == 0)
             {
-                var legacyCode = TreeManager.Instance?.GetPlacedLogCode(wt);
-                logBlock = legacyCode != null ? Api.World.GetBlock(legacyCode) : null;
+                var uprightLogCode = TreeManager.Instance?.GetPlacedLogCode(baseWood);
+                logBlock = uprightLogCode != null ? Api.World.GetBlock(uprightLogCode) : null;
             }
             if (logBlock == null || logBlock.Id == 0) return null;
 

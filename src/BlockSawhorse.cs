@@ -93,8 +93,8 @@ public class BlockSawhorse : BlockWorkstation
         if (woodType == null) return null;
         // Grown variants share their tree's codes, so "grown-oak" and "oak" resolve to the same
         // log.
-        string treeCode = woodType.StartsWith("grown-") ? woodType.Substring("grown-".Length) : woodType;
-        AssetLocation code = TreeManager.Instance?.GetPlacedLogCode(treeCode);
+        string baseWood = woodType.StartsWith("grown-") ? woodType.Substring("grown-".Length) : woodType;
+        AssetLocation code = TreeManager.Instance?.GetPlacedLogCode(baseWood);
         if (code == null) return null;
         Block block = world.GetBlock(code);
         // Block id 0 is treated as "not found", so an unregistered code yields no output and the
@@ -105,8 +105,8 @@ public class BlockSawhorse : BlockWorkstation
     protected static ItemStack GetDebarkedLogOutput(IWorldAccessor world, string woodType, int quantity = 1)
     {
         if (woodType == null) return null;
-        string treeCode = woodType.StartsWith("grown-") ? woodType.Substring("grown-".Length) : woodType;
-        AssetLocation code = TreeManager.Instance?.GetDebarkedLogCode(treeCode);
+        string baseWood = woodType.StartsWith("grown-") ? woodType.Substring("grown-".Length) : woodType;
+        AssetLocation code = TreeManager.Instance?.GetDebarkedLogCode(baseWood);
         if (code == null) return null;
         Block block = world.GetBlock(code);
         return block != null && block.Id != 0 ? new ItemStack(block, quantity) : null;
@@ -135,8 +135,8 @@ public class BlockSawhorse : BlockWorkstation
     protected static ItemStack GetPlankOutput(IWorldAccessor world, string woodType, int quantity)
     {
         if (woodType == null) return null;
-        string treeCode = woodType.StartsWith("grown-") ? woodType.Substring("grown-".Length) : woodType;
-        AssetLocation code = TreeManager.Instance?.GetPlankCode(treeCode);
+        string baseWood = woodType.StartsWith("grown-") ? woodType.Substring("grown-".Length) : woodType;
+        AssetLocation code = TreeManager.Instance?.GetPlankCode(baseWood);
         if (code == null) return null;
         // Planks are items, unlike logs, so the lookup goes through GetItem rather than GetBlock.
         Item item = world.GetItem(code);
